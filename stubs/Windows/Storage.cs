@@ -23,10 +23,12 @@ namespace Windows.Storage
         public Task<IStorageItem?> TryGetItemAsync(string name) =>
             Task.Run(() => File.Exists(Path.Combine(path, name)) ? new StorageFile(Path.Combine(path, name)) : (IStorageItem?)null);
 
+        // ReplaceExisting: the file is created empty, or emptied.
         public Task<StorageFile> CreateFileAsync(string name, CreationCollisionOption option) => Task.Run(() =>
         {
-            File.WriteAllBytes(Path.Combine(path, name), []);
-            return new StorageFile(Path.Combine(path, name));
+            var file = new StorageFile(Path.Combine(path, name));
+            File.WriteAllBytes(file.Path, []);
+            return file;
         });
     }
 
