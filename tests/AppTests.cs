@@ -4,7 +4,6 @@ using System.Text.Json;
 using lanvarix.Services;
 using lanvarix.ViewModels;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;

@@ -3,7 +3,6 @@
 // key named by the CYSANIA_API_KEY setting and answers each message with a progress status, a
 // thinking reply, a reply built from what came in, and a status that ends the progress.
 using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

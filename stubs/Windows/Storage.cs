@@ -20,8 +20,11 @@ namespace Windows.Storage
 
     public sealed class StorageFolder(string path)
     {
-        public Task<IStorageItem?> TryGetItemAsync(string name) =>
-            Task.Run(() => File.Exists(Path.Combine(path, name)) ? new StorageFile(Path.Combine(path, name)) : (IStorageItem?)null);
+        public Task<IStorageItem?> TryGetItemAsync(string name) => Task.Run(() =>
+        {
+            var file = new StorageFile(Path.Combine(path, name));
+            return File.Exists(file.Path) ? file : (IStorageItem?)null;
+        });
 
         // ReplaceExisting: the file is created empty, or emptied.
         public Task<StorageFile> CreateFileAsync(string name, CreationCollisionOption option) => Task.Run(() =>
