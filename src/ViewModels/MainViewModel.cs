@@ -174,8 +174,8 @@ namespace lanvarix.ViewModels
                 TargetUrl = "ws://localhost:5000/api/v1/chat";
                 ChatId = Guid.NewGuid().ToString();
                 LogMessage($"New config created. ChatId: {ChatId}");
-                // SaveSettings also starts a connection attempt.
-                await SaveSettings();
+                // SaveVolumeAsync saves the whole config without connecting; step 3 connects.
+                await SaveVolumeAsync();
             }
 
             // 2. Load chat history
@@ -373,7 +373,7 @@ namespace lanvarix.ViewModels
 
         public async Task ClearHistoryAsync()
         {
-            _dispatcherQueue.TryEnqueue(() => Messages.Clear());
+            Messages.Clear();
             await _storageService.SaveHistoryAsync(Messages);
             LogMessage("Chat history cleared.");
         }
