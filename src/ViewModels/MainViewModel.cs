@@ -309,7 +309,7 @@ namespace lanvarix.ViewModels
                 _recordingFile = await ApplicationData.Current.TemporaryFolder
                     .CreateFileAsync("cysania_recording.wav", CreationCollisionOption.ReplaceExisting);
 
-                var profile = MediaEncodingProfile.CreateWav(Windows.Media.MediaProperties.AudioEncodingQuality.Medium);
+                var profile = MediaEncodingProfile.CreateWav(AudioEncodingQuality.Medium);
                 await _mediaCapture.StartRecordToStorageFileAsync(profile, _recordingFile);
 
                 IsRecording = true;
